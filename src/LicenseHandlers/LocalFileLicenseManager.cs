@@ -1,0 +1,5 @@
+using Westwind.Utilities;
+
+namespace Westwind.Licensing
+{
+}

@@ -1,0 +1,6 @@
+using System.Data.SqlClient;
+using Westwind.Utilities;
+
+namespace Westwind.Licensing
+{
+}
