@@ -119,7 +119,7 @@ public class LocalFileLicenseManagerTests : IDisposable
         var maxLogFileSizeKb = config.MaxLogFileSizeKb;
         config.LicenseLogFile = _file + ".log";
         config.MaxLogFileSizeKb = 1;
-        File.WriteAllText(config.LicenseLogFile, new string('x', 2048));
+        File.WriteAllLines(config.LicenseLogFile, new[] { new string('x', 2048) });
         try
         {
             _manager.CreateDataStore();
