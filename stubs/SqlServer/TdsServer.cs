@@ -15,6 +15,7 @@ public sealed class TdsServer : IDisposable
     private const byte IntN = 0x26, BitN = 0x68, DateTimeN = 0x6F, NVarChar = 0xE7;
     private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     private static readonly DateTime BaseDate = new(1900, 1, 1);
+    private const string ServerName = "SqlServer stand-in";
 
     private readonly TcpListener _listener;
     private readonly SqliteConnection _database;
@@ -118,11 +119,10 @@ public sealed class TdsServer : IDisposable
         w.Write(Collation);
         w.Write((byte)0);
 
-        const string name = "SqlServer stand-in";
         w.Write((byte)0xAD); // LOGINACK
-        w.Write((ushort)(1 + 4 + 1 + name.Length * 2 + 4));
+        w.Write((ushort)(1 + 4 + 1 + ServerName.Length * 2 + 4));
         w.Write(new byte[] { 1, 0x74, 0, 0, 4 });
-        WriteBVarChar(w, name);
+        WriteBVarChar(w, ServerName);
         w.Write(new byte[] { 0x10, 0, 0x07, 0xD0 });
         WriteDone(w, 0, 0);
     }
@@ -265,15 +265,14 @@ public sealed class TdsServer : IDisposable
 
     private static void WriteError(BinaryWriter w, string message)
     {
-        const string server = "SqlServer stand-in";
         w.Write((byte)0xAA); // ERROR
-        w.Write((ushort)(4 + 1 + 1 + 2 + message.Length * 2 + 1 + server.Length * 2 + 1 + 4));
+        w.Write((ushort)(4 + 1 + 1 + 2 + message.Length * 2 + 1 + ServerName.Length * 2 + 1 + 4));
         w.Write(50000); // number
         w.Write((byte)1); // state
         w.Write((byte)16); // class
         w.Write((ushort)message.Length);
         w.Write(Encoding.Unicode.GetBytes(message));
-        WriteBVarChar(w, server);
+        WriteBVarChar(w, ServerName);
         WriteBVarChar(w, ""); // procedure
         w.Write(1); // line
         WriteDone(w, 0x02, 0);
