@@ -211,27 +211,27 @@ namespace Westwind.Licensing
             
             // Build the license file
             var output = new StringBuilder();
-            int l = 13;
+            int labelWidth = 13;
             
 
             if (!string.IsNullOrEmpty(Name))
-                output.AppendLine("Name:".PadRight(l) + Name);
+                output.AppendLine("Name:".PadRight(labelWidth) + Name);
 
             if (!string.IsNullOrEmpty(Company))
-                output.AppendLine("Company:".PadRight(l) + Company);
+                output.AppendLine("Company:".PadRight(labelWidth) + Company);
 
             if (!string.IsNullOrEmpty(Email))
-                output.AppendLine("Email:".PadRight(l) + Email);
+                output.AppendLine("Email:".PadRight(labelWidth) + Email);
 
-            output.AppendLine("Product Sku:".PadRight(l) + ProductSku);
+            output.AppendLine("Product Sku:".PadRight(labelWidth) + ProductSku);
             if (!string.IsNullOrEmpty(ProductName))
-                output.AppendLine("Product Name:".PadRight(l) + ProductName);
-            output.AppendLine("Count:".PadRight(l) + MaxActivations);
+                output.AppendLine("Product Name:".PadRight(labelWidth) + ProductName);
+            output.AppendLine("Count:".PadRight(labelWidth) + MaxActivations);
             
-            output.AppendLine("Created:".PadRight(l) + RegistrationDate.ToString("yyyy-MM-dd HH:mm"));
+            output.AppendLine("Created:".PadRight(labelWidth) + RegistrationDate.ToString("yyyy-MM-dd HH:mm"));
             if (ValidUntil > TimeUtils.MIN_DATE_VALUE)
                 output.AppendLine("Valid until: " + ValidUntil.ToString("yyyy-MM-dd"));
-            output.AppendLine("Serial:".PadRight(l) + SerialNumber);
+            output.AppendLine("Serial:".PadRight(labelWidth) + SerialNumber);
             
             var licenseText = output.ToString();
             if (returnAsBinHex)
@@ -354,9 +354,7 @@ namespace Westwind.Licensing
 
         public string GetLicenseStringValue(string key, string licenseText)
         {
-            var val = StringUtils.ExtractString(licenseText, key + ":", "\n", caseSensitive: false)?.Trim();
-            
-            return val;
+            return StringUtils.ExtractString(licenseText, key + ":", "\n", caseSensitive: false)?.Trim();
         }
 
 
